@@ -113,3 +113,10 @@ public static class CameraSyncPlanner
         return text;
     }
 }
+
+public sealed record CameraCalibration(string CameraId, PhotoAsset First, PhotoAsset? Second = null);
+
+public sealed record SyncCorrection(string CameraId, int ChangedFiles, double FirstCorrectionSeconds, double? DriftPartsPerMillion,
+    double MinimumCorrectionSeconds, double MaximumCorrectionSeconds);
+
+public sealed record SyncPlan(IReadOnlyList<FileEditPlan> Files, IReadOnlyList<SyncCorrection> Corrections, int Unchanged, IReadOnlyList<string> Warnings);

@@ -64,7 +64,15 @@ public sealed class ExifToolClient(string executable)
                 else if (edit.Mode == EditMode.ShiftTime)
                 {
                     var value = decimal.Parse(edit.Value, System.Globalization.CultureInfo.InvariantCulture);
-                    args.Add($"-{edit.Key}{(value < 0 ? "-=" : "+=")}0:0:0 0:0:{Math.Abs(value).ToString(System.Globalization.CultureInfo.InvariantCulture)}");
+                    // ExifTool does not shift composite times; shift the date/time tag they are built on.
+                    var key = edit.Key switch
+                    {
+                        "Composite:SubSecDateTimeOriginal" => "ExifIFD:DateTimeOriginal",
+                        "Composite:SubSecCreateDate" => "ExifIFD:CreateDate",
+                        "Composite:SubSecModifyDate" => "IFD0:ModifyDate",
+                        _ => edit.Key
+                    };
+                    args.Add($"-{key}{(value < 0 ? "-=" : "+=")}0:0:0 0:0:{Math.Abs(value).ToString(System.Globalization.CultureInfo.InvariantCulture)}");
                 }
                 else if (edit.Mode == EditMode.ShiftNumber) args.Add($"-{edit.Key}+={edit.Value}");
                 else if (FieldCatalog.Find(edit.Key).IsList)

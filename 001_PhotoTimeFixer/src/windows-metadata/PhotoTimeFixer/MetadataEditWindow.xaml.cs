@@ -93,7 +93,7 @@ public partial class MetadataEditWindow : Window
             if (FieldBox.SelectedItem is not MetadataField field) throw new ArgumentException("Choose a writable field.");
             var mode = (EditMode)ModeBox.SelectedIndex;
             var value = ValueBox.Text;
-            if (mode == EditMode.Shift)
+            if (mode == EditMode.ShiftTime)
             {
                 if (!decimal.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var amount))
                     throw new ArgumentException("Enter a signed number for the adjustment.");
