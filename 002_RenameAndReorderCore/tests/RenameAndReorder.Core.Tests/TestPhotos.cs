@@ -39,10 +39,10 @@ static class TestPhotos
         Assert.True(process.ExitCode == 0, errors);
     }
 
-    public static PhotoAsset Asset(string path, string model, string? time, string? serial = null) => new()
+    public static PhotoAsset Asset(string path, string model, string? time, string? serial = null, string? lens = null) => new()
     {
         Path = path,
-        Values = new Dictionary<string, object?> { ["IFD0:Model"] = model, ["Composite:SubSecDateTimeOriginal"] = time, ["ExifIFD:SerialNumber"] = serial }
+        Values = new Dictionary<string, object?> { ["IFD0:Model"] = model, ["Composite:SubSecDateTimeOriginal"] = time, ["ExifIFD:SerialNumber"] = serial, ["ExifIFD:LensModel"] = lens }
             .Where(v => v.Value is not null).ToDictionary(v => v.Key, v => JsonSerializer.SerializeToElement(v.Value), StringComparer.OrdinalIgnoreCase)
     };
 }
