@@ -8,6 +8,7 @@ public sealed class LibrarySession(ExifToolClient tool, string dataDirectory)
     List<PhotoAsset> assets = [];
 
     public ExifToolClient Tool { get; } = tool;
+    public MetadataTransactions Transactions { get; } = new(tool, dataDirectory);
     public IReadOnlyList<PhotoAsset> Assets => assets;
     public bool IsBusy { get; private set; }
     public string Status { get; private set; } = "";
