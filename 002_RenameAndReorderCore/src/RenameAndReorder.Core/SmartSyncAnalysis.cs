@@ -200,9 +200,11 @@ public sealed class SmartSyncAnalysisRunner(OpenRouterDecisionsClient reviewer, 
             progress?.Report($"Checking a possible shared moment · {Checks.Count + 1:N0} of up to {options.MaximumComparisons:N0} comparisons…");
             var key = string.Join("|", first.Select(p => p.Path)) + ">" + string.Join("|", second.Select(p => p.Path));
             var cache = Path.Combine(cacheFolder, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key.ToUpperInvariant()))) + ".json");
-            SmartSyncCheck check;
-            if (File.Exists(cache)) check = JsonSerializer.Deserialize<SmartSyncCheck>(await File.ReadAllTextAsync(cache, cancellation))! with { Cached = true };
-            else
+            SmartSyncCheck? check = null;
+            if (File.Exists(cache))
+                try { check = JsonSerializer.Deserialize<SmartSyncCheck>(await File.ReadAllTextAsync(cache, cancellation))! with { Cached = true }; }
+                catch (JsonException) { }
+            if (check is null)
             {
                 var (firstImages, secondImages) = (await PreviewsAsync(first), await PreviewsAsync(second));
                 if (firstImages.Count == 0 || secondImages.Count == 0) return false;

@@ -74,6 +74,11 @@ public class SmartSyncAnalysisTests
         Assert.Equal((2, 2, 0), (again.Checks.Count, again.CachedChecks, again.NewCalls));
         Assert.Equal(far.CorrectionSeconds, again.Analysis.ForCamera("p1c0")!.CorrectionSeconds);
 
+        foreach (var saved in Directory.GetFiles(cache, "*.json", SearchOption.AllDirectories)) File.WriteAllText(saved, "{\"FirstCameraId\":");
+        var redone = await Run(shoot, connect);
+        Assert.Equal((2, 0, 2), (redone.Checks.Count, redone.CachedChecks, redone.NewCalls));
+        Assert.Equal(far.CorrectionSeconds, redone.Analysis.ForCamera("p1c0")!.CorrectionSeconds);
+
         var limited = await Run(await ShootAsync(Client(connect, calls: 1), TestPhotos.Folder(), cameras), connect);
         Assert.Single(limited.Checks);
         Assert.Contains(limited.Analysis.Warnings, w => w.StartsWith("Checks stopped early: The limit of 1 AI requests"));
