@@ -213,8 +213,11 @@ public sealed class SmartSyncAnalysisRunner(OpenRouterDecisionsClient reviewer, 
                 var (firstPath, secondPath) = (PathOf(decision.FirstId, first), PathOf(decision.SecondId, second));
                 check = new SmartSyncCheck(first[0].CameraId, [.. first.Select(p => p.Path)], second[0].CameraId, [.. second.Select(p => p.Path)],
                     decision.SameMoment && firstPath is not null && secondPath is not null, firstPath, secondPath, decision.Confidence, decision.Reason);
-                Directory.CreateDirectory(Path.GetDirectoryName(cache)!);
-                await File.WriteAllTextAsync(cache, JsonSerializer.Serialize(check), cancellation);
+                if (firstImages.Count == first.Count && secondImages.Count == second.Count)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(cache)!);
+                    await File.WriteAllTextAsync(cache, JsonSerializer.Serialize(check), cancellation);
+                }
             }
             Checks.Add(check);
             if (!check.SameMoment || !byPath.TryGetValue(check.FirstPath!, out var a) || !byPath.TryGetValue(check.SecondPath!, out var b)
