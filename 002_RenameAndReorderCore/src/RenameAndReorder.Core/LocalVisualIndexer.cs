@@ -59,7 +59,8 @@ public sealed class LocalVisualIndexer : IDisposable
             using var bitmap = file.Exists ? await DecodeAsync(file.FullName, cancellation) : null;
             if (bitmap is null) { failures.Add(photos[index].Path); continue; }
             var embedding = Embed(bitmap);
-            await File.WriteAllBytesAsync(cache, MemoryMarshal.AsBytes(embedding.AsSpan()).ToArray(), cancellation);
+            await File.WriteAllBytesAsync(cache + ".part", MemoryMarshal.AsBytes(embedding.AsSpan()).ToArray(), cancellation);
+            File.Move(cache + ".part", cache, true);
             embeddings[file.FullName] = embedding;
             progress?.Report(new("Indexing photos locally", index + 1, photos.Count));
         }
