@@ -62,8 +62,9 @@ public sealed class MetadataTransactions(ExifToolClient tool, string dataDirecto
                 progress?.Report($"Copying {files.Count + 1:N0} of {plans.Count:N0} photos…");
                 var original = Path.GetFullPath(plan.Path);
                 var copy = Path.Combine(WorkFolder(original), $"{id}-{files.Count}.edited{Path.GetExtension(original)}");
+                var hash = await HashAsync(original, cancellation);
                 File.Copy(original, copy);
-                files.Add(new BatchFile(original, copy, await HashAsync(original, cancellation)));
+                files.Add(new BatchFile(original, copy, hash));
             }
             progress?.Report("Writing the changes to preview copies…");
             var warnings = await tool.WriteAsync([.. plans.Select((plan, i) => (files[i].Copy, plan.Edits))], valueDirectory, cancellation);
