@@ -202,13 +202,13 @@ public partial class SyncView
         referenceRow.Children.Add(reference);
         stack.Children.Add(referenceRow);
         stack.Children.Add(Caption("Every other camera will follow this clock. Its timestamps stay as they are."));
-        var alignButton = Button("Split or rename detected camera groups", (_, _) =>
+        var groupsButton = Button("Split or rename detected camera groups", (_, _) =>
         {
             new CameraGroupsWindow(session) { Owner = Window.GetWindow(this) }.ShowDialog();
         });
-        alignButton.HorizontalAlignment = HorizontalAlignment.Left;
-        alignButton.Margin = new Thickness(0, 14, 0, 0);
-        stack.Children.Add(alignButton);
+        groupsButton.HorizontalAlignment = HorizontalAlignment.Left;
+        groupsButton.Margin = new Thickness(0, 14, 0, 0);
+        stack.Children.Add(groupsButton);
         stack.Children.Add(Caption("For identical bodies without serial numbers, assign photos manually to separate groups here."));
         PageBody.Children.Add(Card(stack));
 

@@ -72,12 +72,12 @@ public static class CameraSyncPlanner
                 offsets.Add(delta / 10_000_000d);
                 if (camera.CameraId == referenceCamera || delta == 0) continue;
 
-                var edits2 = new List<MetadataEdit>();
+                var photoEdits = new List<MetadataEdit>();
                 foreach (var field in fields)
                     if (GetTime(photo, field) is { } time)
-                        edits2.Add(new MetadataEdit(field, EditMode.Set, ExifDate(time with { Local = time.Local.AddTicks(delta) })));
-                if (edits2.Count == 0) { unchanged++; continue; }
-                edits.Add(new FileEditPlan(photo.Path, edits2));
+                        photoEdits.Add(new MetadataEdit(field, EditMode.Set, ExifDate(time with { Local = time.Local.AddTicks(delta) })));
+                if (photoEdits.Count == 0) { unchanged++; continue; }
+                edits.Add(new FileEditPlan(photo.Path, photoEdits));
                 changed++;
             }
 

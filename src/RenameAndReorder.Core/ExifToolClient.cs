@@ -35,8 +35,8 @@ public sealed class ExifToolClient(string executable)
         if (missingLens.Length > 0)
         {
             var nikon = await RunAsync(["-json", "-G1", "-s", "-Composite:LensID", "-Nikon:Lens", .. missingLens.Select(p => p.Path)], cancellation);
-            using var document2 = JsonDocument.Parse(nikon.Output);
-            foreach (var item in document2.RootElement.EnumerateArray())
+            using var nikonDocument = JsonDocument.Parse(nikon.Output);
+            foreach (var item in nikonDocument.RootElement.EnumerateArray())
             {
                 var path = Path.GetFullPath(item.GetProperty("SourceFile").GetString()!);
                 var asset = missingLens.FirstOrDefault(p => string.Equals(p.Path, path, StringComparison.OrdinalIgnoreCase));
