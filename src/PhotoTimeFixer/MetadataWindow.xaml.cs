@@ -28,7 +28,7 @@ public sealed class MetadataWindow : Window
         header.Children.Add(new TextBlock { Text = "Search photo details", Margin = new Thickness(0, 14, 0, 0) });
         header.Children.Add(search);
         var top = new DockPanel();
-        var preview = new RenameAndReorder.ImagePreview { Photo = ((App)Application.Current).Session.Assets.FirstOrDefault(p => p.Path == photo.Path), Width = 220, Height = 150, Margin = new Thickness(18, 0, 0, 14) };
+        var preview = new ImagePreview { Photo = ((App)Application.Current).Session.Assets.FirstOrDefault(p => p.Path == photo.Path), Width = 220, Height = 150, Margin = new Thickness(18, 0, 0, 14) };
         DockPanel.SetDock(preview, Dock.Right);
         top.Children.Add(preview);
         top.Children.Add(header);

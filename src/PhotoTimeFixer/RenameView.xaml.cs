@@ -212,7 +212,7 @@ public partial class RenameView : UserControl
     }
     void MetadataClick(object sender, RoutedEventArgs e) { if (PreviewGrid.SelectedItem is RenameRow row) new MetadataWindow(row.Photo) { Owner = Window.GetWindow(this) }.Show(); }
     public void SaveState() => SavePreferences();
-    void WindowClosing(object sender, System.ComponentModel.CancelEventArgs e) { if (busy) { e.Cancel = true; StatusSubtext.Text = "Please wait for this operation to finish before closing."; } else SavePreferences(); }
+    void WindowClosing(object sender, CancelEventArgs e) { if (busy) { e.Cancel = true; StatusSubtext.Text = "Please wait for this operation to finish before closing."; } else SavePreferences(); }
     void SavePreferences() { try { Directory.CreateDirectory(App.DataDirectory); File.WriteAllText(PreferencePath, JsonSerializer.Serialize(ReadOptions())); } catch { } }
     void LoadPreferences()
     {

@@ -430,8 +430,7 @@ public partial class SyncView
         var key = await vault.LoadAsync();
         if (string.IsNullOrWhiteSpace(key))
         {
-            var settings = new SmartSyncSettingsWindow { Owner = Window.GetWindow(this) };
-            settings.ShowDialog();
+            new SmartSyncSettingsWindow { Owner = Window.GetWindow(this) }.ShowDialog();
             key = await vault.LoadAsync();
         }
         if (string.IsNullOrWhiteSpace(key))
@@ -846,8 +845,7 @@ public partial class SyncView
             finally { cancellation.Dispose(); cancellation = null; SetWorking(false); CancelButton.Content = "Cancel analysis"; }
             if (batch is not null)
             {
-                var review = new ReviewWindow(session, batch) { Owner = Window.GetWindow(this) };
-                review.ShowDialog();
+                new ReviewWindow(session, batch) { Owner = Window.GetWindow(this) }.ShowDialog();
             }
             SyncStatus.Text = session.Status;
         }
@@ -867,8 +865,7 @@ public partial class SyncView
     {
         if (!working)
         {
-            var settings = new SmartSyncSettingsWindow { Owner = Window.GetWindow(this) };
-            settings.ShowDialog();
+            new SmartSyncSettingsWindow { Owner = Window.GetWindow(this) }.ShowDialog();
         }
     }
 
@@ -923,5 +920,5 @@ public partial class SyncView
         Named(box, name);
         return box;
     }
-    private static void Named(System.Windows.DependencyObject element, string text) => System.Windows.Automation.AutomationProperties.SetName(element, text);
+    private static void Named(DependencyObject element, string text) => System.Windows.Automation.AutomationProperties.SetName(element, text);
 }

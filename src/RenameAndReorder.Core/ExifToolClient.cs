@@ -133,10 +133,7 @@ public sealed class ExifToolClient(string executable)
         var errors = process.StandardError.ReadToEndAsync(cancellation);
         await SendAsync(process, args, cancellation);
         await process.WaitForExitAsync(cancellation);
-        var exitCode = process.ExitCode;
-        var stdout = await output;
-        var stderr = await errors;
-        return new ToolResult(exitCode, stdout, stderr);
+        return new ToolResult(process.ExitCode, await output, await errors);
     }
 
     private Process Start()
