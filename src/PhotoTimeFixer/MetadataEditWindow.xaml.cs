@@ -57,29 +57,29 @@ public partial class MetadataEditWindow : Window
     {
         if (!ready || FieldBox.SelectedItem is not MetadataField field) return;
         FieldInfo.Text = $"{field.Category} · {field.Type}{(field.IsList ? " · list" : "")}\n{field.Key}";
-        ((ComboBoxItem)ModeBox.Items[1]).IsEnabled = field.IsTime;
-        ((ComboBoxItem)ModeBox.Items[2]).IsEnabled = field.IsNumeric;
-        if ((ModeBox.SelectedIndex == 1 && !field.IsTime) || (ModeBox.SelectedIndex == 2 && !field.IsNumeric)) ModeBox.SelectedIndex = 0;
+        ((ComboBoxItem)ModeBox.Items[(int)EditMode.ShiftTime]).IsEnabled = field.IsTime;
+        ((ComboBoxItem)ModeBox.Items[(int)EditMode.ShiftNumber]).IsEnabled = field.IsNumeric;
+        if (((EditMode)ModeBox.SelectedIndex == EditMode.ShiftTime && !field.IsTime) || ((EditMode)ModeBox.SelectedIndex == EditMode.ShiftNumber && !field.IsNumeric)) ModeBox.SelectedIndex = (int)EditMode.Set;
         var current = targets.Select(p => p.Get(field.Key)).Distinct().ToList();
-        ValueBox.Text = ModeBox.SelectedIndex is 1 or 2 ? "0" : (current.Count == 1 ? current[0] : "");
+        ValueBox.Text = (EditMode)ModeBox.SelectedIndex is EditMode.ShiftTime or EditMode.ShiftNumber ? "0" : (current.Count == 1 ? current[0] : "");
         UpdateMode();
     }
     void ModeChanged(object sender, SelectionChangedEventArgs e)
     {
         if (!ready) return;
-        if (ModeBox.SelectedIndex is 1 or 2) ValueBox.Text = "0";
+        if ((EditMode)ModeBox.SelectedIndex is EditMode.ShiftTime or EditMode.ShiftNumber) ValueBox.Text = "0";
         UpdateMode();
     }
     void UpdateMode()
     {
         if (FieldBox.SelectedItem is not MetadataField field) return;
-        UnitBox.Visibility = ModeBox.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
-        ValueBox.IsEnabled = ModeBox.SelectedIndex != 3;
-        ValueHint.Text = ModeBox.SelectedIndex switch
+        UnitBox.Visibility = (EditMode)ModeBox.SelectedIndex == EditMode.ShiftTime ? Visibility.Visible : Visibility.Collapsed;
+        ValueBox.IsEnabled = (EditMode)ModeBox.SelectedIndex != EditMode.Remove;
+        ValueHint.Text = (EditMode)ModeBox.SelectedIndex switch
         {
-            1 => "Positive moves later; negative moves earlier. For five minutes ahead, enter 5 and choose minutes. Missing timestamps are skipped.",
-            2 => "Enter a signed number to add to each photo's existing raw value. Missing values are skipped.",
-            3 => "Remove this field from the selected images. Exact changes will be shown in the preview.",
+            EditMode.ShiftTime => "Positive moves later; negative moves earlier. For five minutes ahead, enter 5 and choose minutes. Missing timestamps are skipped.",
+            EditMode.ShiftNumber => "Enter a signed number to add to each photo's existing raw value. Missing values are skipped.",
+            EditMode.Remove => "Remove this field from the selected images. Exact changes will be shown in the preview.",
             _ => field.IsList ? "Separate list entries with semicolons. This replaces the current list."
                : field.IsTime ? "Use YYYY:MM:DD HH:mm:ss, optionally with .subseconds and a UTC offset such as -07:00."
                : field.Options.Count > 0 ? "Raw values: " + string.Join("; ", field.Options.Take(20).Select(p => p.Key + " = " + p.Value))

@@ -87,8 +87,8 @@ public partial class RenameView : UserControl
     void RefreshPreview()
     {
         if (!ready || busy) return;
-        TemplatePanel.Visibility = StyleBox.SelectedIndex == 4 ? Visibility.Visible : Visibility.Collapsed;
-        SeparatorBox.IsEnabled = StyleBox.SelectedIndex <= 1;
+        TemplatePanel.Visibility = StyleBox.SelectedIndex == (int)NumberStyle.CustomTemplate ? Visibility.Visible : Visibility.Collapsed;
+        SeparatorBox.IsEnabled = StyleBox.SelectedIndex <= (int)NumberStyle.ResumeNumberedStrip;
         var selected = (PreviewGrid.SelectedItem as RenameRow)?.Photo.Path;
         try
         {

@@ -78,14 +78,14 @@ public sealed class ReviewWindow : Window
             session.Report($"Updated {batch.Count:N0} photos. Originals are available in History & restore.");
             applying = false; DialogResult = true;
         }
-        catch (Exception error) { status.Text = error.Message; MessageBox.Show(this, error.Message, "Photo Time Fixer", MessageBoxButton.OK, MessageBoxImage.Warning); apply.IsEnabled = batch.State == "Preview ready"; }
+        catch (Exception error) { status.Text = error.Message; MessageBox.Show(this, error.Message, "Photo Time Fixer", MessageBoxButton.OK, MessageBoxImage.Warning); apply.IsEnabled = batch.State == MetadataBatch.PreviewReady; }
         finally { applying = false; session.SetBusy(false, null); }
     }
 
     private void OnClosing(object? sender, CancelEventArgs e)
     {
         if (applying) { e.Cancel = true; return; }
-        if (batch.State == "Preview ready")
+        if (batch.State == MetadataBatch.PreviewReady)
         {
             try { session.Transactions.Discard(batch); session.Report("Preview closed. Original photos were not changed."); }
             catch (Exception error) { MessageBox.Show(this, "The unused preview could not be cleaned up: " + error.Message); }

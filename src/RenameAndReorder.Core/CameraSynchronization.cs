@@ -61,7 +61,7 @@ public static class CameraSyncPlanner
                     warnings.Add($"{camera.CameraId}: more than 1% clock drift. Recheck the two matching moments.");
             }
 
-            var firstCorrection = (targetFirst - firstStamp) / 10_000_000d;
+            var firstCorrection = (targetFirst - firstStamp) / (double)TimeSpan.TicksPerSecond;
             var offsets = new List<double>();
             var changed = 0;
             foreach (var photo in photos.Where(p => p.CameraId == camera.CameraId))
@@ -69,7 +69,7 @@ public static class CameraSyncPlanner
                 if (photo.Capture is null) { unchanged++; continue; }
                 var stamp = Stamp(photo, useOffsets);
                 var delta = decimal.ToInt64(decimal.Round((targetFirst - firstStamp) + (stamp - firstStamp) * (scale - 1)));
-                offsets.Add(delta / 10_000_000d);
+                offsets.Add(delta / (double)TimeSpan.TicksPerSecond);
                 if (camera.CameraId == referenceCamera || delta == 0) continue;
 
                 var photoEdits = new List<MetadataEdit>();
